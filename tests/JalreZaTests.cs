@@ -42,6 +42,7 @@ public class JalreZaTests : IDisposable
     public void Dispose()
     {
         if (listener != null) listener.Close();
+        try { Directory.Delete(dir, true); } catch (IOException) { }
     }
 
     static FieldInfo Field(string name)
