@@ -96,6 +96,12 @@ public class JalreZaTests : IDisposable
         }
     }
 
+    // the text of each DrawText call, in order
+    static string[] Texts(List<string> calls)
+    {
+        return calls.Where(c => c.StartsWith("DrawText")).Select(c => c.Split('"')[1]).ToArray();
+    }
+
     static void WaitFor(Func<bool> done)
     {
         for (int i = 0; i < 100 && !done(); i++) Thread.Sleep(100);
@@ -212,13 +218,13 @@ public class JalreZaTests : IDisposable
             "2026-12-10T14:00:00Z,macro,GDP");
         var indicator = Indicator("K1", true);
         var calls = Render(indicator);
-        Assert.Equal(new[] { "CPI Nov", "JOLTS", "NVDA", "GDP" }, calls.Where(c => c.StartsWith("DrawText")).Select(c => c.Split('"')[1]));
+        Assert.Equal(new[] { "CPI Nov", "JOLTS", "NVDA", "GDP" }, Texts(calls));
         Assert.Contains("DrawLine 350 0 350 579 1 #FF4D5E@0.45", calls);
 
         Csv(CsvPath, "2026-12-10T14:00:00Z,macro,NFP,,,,high,");
         File.SetLastWriteTimeUtc(CsvPath, DateTime.UtcNow.AddMinutes(1));
         Field("lastCheck").SetValue(indicator, DateTime.MinValue);
-        Assert.Equal(new[] { "NFP" }, Render(indicator).Where(c => c.StartsWith("DrawText")).Select(c => c.Split('"')[1]));
+        Assert.Equal(new[] { "NFP" }, Texts(Render(indicator)));
     }
 
     [Fact]
@@ -257,7 +263,6 @@ public class JalreZaTests : IDisposable
             "2026-12-10T19:00:00Z,macro,M2,,,,medium,", "2026-12-10T20:00:00Z,macro,H1,,,,high,",
             "2026-12-10T21:05:00Z,earnings,E1,,500,,,");
         var indicator = Indicator("K1", true, i => { i.UpcomingCount = 2; i.LabelZone = TCEventsTimeZone.NewYork; });
-        var texts = new Func<List<string>, string[]>(calls => calls.Where(c => c.StartsWith("DrawText")).Select(c => c.Split('"')[1]).ToArray());
 
         // 20 minutes past the last bar: four bars right of it, dashed and outlined at 70% of the line opacity
         var drawn = Render(indicator);
@@ -265,10 +270,10 @@ public class JalreZaTests : IDisposable
         Assert.Contains("DrawRoundedRectangle 605.2 544 49.6 16 1 #FF4D5E@1", drawn);
         // the two medium releases would fill the NEXT row, so it ends on the high-impact one (packed from the right
         // edge, last first); times in New York
-        Assert.Equal(new[] { "H1  Thu 10/12 15:00", "M1  Thu 10/12 13:00", "NEXT (New York)", "briletro.example", "E1  Thu 10/12 16:05", "EARNINGS", "RETAIL" }, texts(drawn));
+        Assert.Equal(new[] { "H1  Thu 10/12 15:00", "M1  Thu 10/12 13:00", "NEXT (New York)", "briletro.example", "E1  Thu 10/12 16:05", "EARNINGS", "RETAIL" }, Texts(drawn));
 
         indicator.ShowCredit = false;
-        Assert.DoesNotContain("briletro.example", texts(Render(indicator)));
+        Assert.DoesNotContain("briletro.example", Texts(Render(indicator)));
         var ticks = Render(indicator, BarsPeriodType.Tick);
         Assert.DoesNotContain(ticks, c => c.StartsWith("DrawLine") || c.Contains("NEXT"));
     }
@@ -286,7 +291,7 @@ public class JalreZaTests : IDisposable
         Csv(CsvPath, "2026-12-10T14:00:00Z,macro,CPI,,," + stat + ",high," + statSpx, "2026-12-10T13:00:00Z,earnings,NVDA,,3000,77,,77",
             "2026-12-10T22:00:00Z,macro,FOMC,,,,high,");
         var calls = Render(Indicator("K1", true, i => i.RecordsIndex = index));
-        var records = calls.Where(c => c.Contains("trend ") || c.Contains("rev ")).Select(c => c.Split('"')[1]).ToArray();
+        var records = Texts(calls).Where(t => t.Contains("trend ") || t.Contains("rev ")).ToArray();
         Assert.Equal(record == null ? new string[0] : new[] { record }, records);
         Assert.Contains(calls, c => c.EndsWith(index == TCEventsIndex.SP500 ? "\"NEXT S&P\"" : "\"NEXT\""));
     }
