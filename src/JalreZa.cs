@@ -606,7 +606,7 @@ namespace NinjaTrader.NinjaScript.Indicators
                     if (pass == 1 && beyond.HasValue && upcoming.Count > 0 && !upcoming.Any(u => u.Key.Imp != 'M')) upcoming[upcoming.Count - 1] = beyond.Value;
 
                     // the one row header naming what the pinned tags are; each tag carries its own time in the chosen zone
-                    string hdrZone = (int)LabelZone == 0 ? "" : " (" + ZoneName(LabelZone) + ")";
+                    string hdrZone = LabelZone == TCEventsTimeZone.NinjaTrader ? "" : " (" + ZoneName(LabelZone) + ")";
                     if (ShowTrendStats && RecordsIndex == TCEventsIndex.SP500) hdrZone += " S&P";
                     if (upcoming.Count > 0) DrawPinnedRow(upcoming, bottom - 20, "NEXT" + hdrZone, true, placed);
                     // Earnings sit one row (18 px) above the macro row when both exist. The zone
