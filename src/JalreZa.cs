@@ -585,7 +585,7 @@ namespace NinjaTrader.NinjaScript.Indicators
             {
                 RenderTarget.AntialiasMode = AntialiasMode.Aliased;
                 var placed = new List<RectangleF>();      // tag boxes already placed (the pinned rows first)
-                var creditBoxes = new List<RectangleF>(); // the dim per-line record boxes
+                var statBoxes = new List<RectangleF>();   // the dim per-line record boxes
                 var upcoming = new List<KeyValuePair<Ev, DateTime>>();        // next releases, for the pinned row
                 var upcomingE = new List<KeyValuePair<Ev, DateTime>>();       // next earnings, the row above it
                 KeyValuePair<Ev, DateTime>? beyond = null;                    // the first high-impact release past the count, shown last if the row holds only medium ones
@@ -724,26 +724,26 @@ namespace NinjaTrader.NinjaScript.Indicators
                             // px per clash, at most 4 times. It checks only other record boxes,
                             // not tags.
                             float sw = 6.3f * stat.Length + 8;
-                            var sb2 = new RectangleF(x + 3, top + 20, sw, 15);
+                            var statBox = new RectangleF(x + 3, top + 20, sw, 15);
                             for (int k = 0; k < 4; k++)
                             {
                                 bool clash = false;
-                                foreach (RectangleF r in creditBoxes) if (sb2.Left < r.Right + 2 && sb2.Right > r.Left - 2 && sb2.Top < r.Bottom && sb2.Bottom > r.Top) { clash = true; break; }
+                                foreach (RectangleF r in statBoxes) if (statBox.Left < r.Right + 2 && statBox.Right > r.Left - 2 && statBox.Top < r.Bottom && statBox.Bottom > r.Top) { clash = true; break; }
                                 if (!clash) break;
-                                sb2.Y += 17;
+                                statBox.Y += 17;
                             }
-                            creditBoxes.Add(sb2);
-                            var sb = new RoundedRectangle { Rect = sb2, RadiusX = 3, RadiusY = 3 };
+                            statBoxes.Add(statBox);
+                            var statRr = new RoundedRectangle { Rect = statBox, RadiusX = 3, RadiusY = 3 };
                             // darkDx is the tag text brush too, so its opacity is put back after
                             // the backdrop fill.
                             float bgO = darkDx.Opacity;
                             darkDx.Opacity = 0.8f;
-                            RenderTarget.FillRoundedRectangle(sb, darkDx);
+                            RenderTarget.FillRoundedRectangle(statRr, darkDx);
                             darkDx.Opacity = bgO;
                             // The record text is drawn at full opacity, overriding the line
                             // opacity set above. The restore at the end resets it.
                             br.Opacity = 1f;
-                            RenderTarget.DrawText(stat, fmt, new RectangleF(sb2.X, sb2.Y + 1, sb2.Width, 14), br);
+                            RenderTarget.DrawText(stat, fmt, new RectangleF(statBox.X, statBox.Y + 1, statBox.Width, 14), br);
                         }
 
                         var rr = new RoundedRectangle { Rect = box, RadiusX = 3, RadiusY = 3 };
