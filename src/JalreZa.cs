@@ -771,7 +771,7 @@ namespace NinjaTrader.NinjaScript.Indicators
         }
 
         private SolidColorBrush macroDx, upcomingDx, medDx, earnDx, darkDx, mutedDx;
-        private TextFormat fmt, fmtSmall;
+        private TextFormat fmt, fmtHeader;
 
         // ---------------------------------------------------------------- pinned upcoming row
 
@@ -842,8 +842,8 @@ namespace NinjaTrader.NinjaScript.Indicators
             }
             gb.Y += adj;
             placed.Add(gb);
-            RenderTarget.DrawText(head, fmtSmall, new RectangleF(xr - headW, y + adj + 2, headW, 14), mutedDx);
-            if (credit && ShowCredit) RenderTarget.DrawText("briletro.example", fmtSmall, new RectangleF(xr - headW - 104, y + adj + 2, 100, 14), mutedDx);
+            RenderTarget.DrawText(head, fmtHeader, new RectangleF(xr - headW, y + adj + 2, headW, 14), mutedDx);
+            if (credit && ShowCredit) RenderTarget.DrawText("briletro.example", fmtHeader, new RectangleF(xr - headW - 104, y + adj + 2, 100, 14), mutedDx);
             // Returns the final row top after any nudging.
             return y + adj;
         }
@@ -963,7 +963,7 @@ namespace NinjaTrader.NinjaScript.Indicators
             mutedDx = Solid(0.80f, 0.82f, 0.88f, 0.85f);
             // Arial 10: bold and centred for the tags, regular for the row headers
             fmt = new TextFormat(NinjaTrader.Core.Globals.DirectWriteFactory, "Arial", SharpDX.DirectWrite.FontWeight.Bold, SharpDX.DirectWrite.FontStyle.Normal, 10) { WordWrapping = SharpDX.DirectWrite.WordWrapping.NoWrap, TextAlignment = TextAlignment.Center };
-            fmtSmall = new TextFormat(NinjaTrader.Core.Globals.DirectWriteFactory, "Arial", 10) { WordWrapping = SharpDX.DirectWrite.WordWrapping.NoWrap };
+            fmtHeader = new TextFormat(NinjaTrader.Core.Globals.DirectWriteFactory, "Arial", 10) { WordWrapping = SharpDX.DirectWrite.WordWrapping.NoWrap };
         }
 
         private void DisposeDx()
@@ -972,8 +972,8 @@ namespace NinjaTrader.NinjaScript.Indicators
                 if (b != null) b.Dispose();
             macroDx = upcomingDx = medDx = earnDx = darkDx = null; mutedDx = null;
             if (fmt != null) fmt.Dispose();
-            if (fmtSmall != null) fmtSmall.Dispose();
-            fmt = fmtSmall = null;
+            if (fmtHeader != null) fmtHeader.Dispose();
+            fmt = fmtHeader = null;
         }
 
         /// <summary>
