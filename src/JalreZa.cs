@@ -247,10 +247,10 @@ namespace NinjaTrader.NinjaScript.Indicators
                 else if (k == "message") message = v;
                 else if (k == "min_version") minVer = v;
             }
-            System.Version un, cur;
+            System.Version minimum, current;
             // The minimum version applies only when both strings parse as System.Version. "1.10.0"
             // counts as newer than "1.2.0", because components compare as numbers.
-            bool outdated = minVer.Length > 0 && System.Version.TryParse(minVer, out un) && System.Version.TryParse(Version, out cur) && cur < un;
+            bool outdated = minVer.Length > 0 && System.Version.TryParse(minVer, out minimum) && System.Version.TryParse(Version, out current) && current < minimum;
             // The flag is static, so one control file disables every instance in the process.
             killed = !enabled || outdated;
             // A disabled state shows the given message, which may be empty; an empty message shows
