@@ -803,8 +803,8 @@ namespace NinjaTrader.NinjaScript.Indicators
             float headW = 6.2f * head.Length + 6;
             // The 104 px for the credit text is reserved only on the macro row, and only when
             // ShowCredit is on.
-            float gw = headW + (credit && ShowCredit ? 104 : 0);
-            var gb = new RectangleF(xr - gw, y, gw, 16);
+            float headBoxW = headW + (credit && ShowCredit ? 104 : 0);
+            var headBox = new RectangleF(xr - headBoxW, y, headBoxW, 16);
             // Nudge the whole row up, a row at a time, while it hits anything already placed, but not past the top of the panel.
             float adj = 0;
             for(int k = 0; k < 14; k++)
@@ -815,7 +815,7 @@ namespace NinjaTrader.NinjaScript.Indicators
                     // The whole row moves as one unit. It moves if any tag (with a 2 px side
                     // margin) or the header area overlaps anything already placed.
                     foreach(var g in pieces) { RectangleF b = g.Value.Value; if(b.Left < r.Right + 2 && b.Right > r.Left - 2 && b.Top + adj < r.Bottom && b.Bottom + adj > r.Top) { clash = true; break; } }
-                    if(!clash && gb.Left < r.Right && gb.Right > r.Left && gb.Top + adj < r.Bottom && gb.Bottom + adj > r.Top) clash = true;
+                    if(!clash && headBox.Left < r.Right && headBox.Right > r.Left && headBox.Top + adj < r.Bottom && headBox.Bottom + adj > r.Top) clash = true;
                     if(clash) break;
                 }
                 // The row rises at most 14 steps of 18 px, and stops before its top would pass the
@@ -840,8 +840,8 @@ namespace NinjaTrader.NinjaScript.Indicators
                 // per-event tags move around them.
                 placed.Add(box);
             }
-            gb.Y += adj;
-            placed.Add(gb);
+            headBox.Y += adj;
+            placed.Add(headBox);
             RenderTarget.DrawText(head, fmtHeader, new RectangleF(xr - headW, y + adj + 2, headW, 14), mutedDx);
             if (credit && ShowCredit) RenderTarget.DrawText("briletro.example", fmtHeader, new RectangleF(xr - headW - 104, y + adj + 2, 100, 14), mutedDx);
             // Returns the final row top after any nudging.
