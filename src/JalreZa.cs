@@ -608,10 +608,10 @@ namespace NinjaTrader.NinjaScript.Indicators
                     // the one row header naming what the pinned tags are; each tag carries its own time in the chosen zone
                     string hdrZone = LabelZone == TCEventsTimeZone.NinjaTrader ? "" : " (" + ZoneName(LabelZone) + ")";
                     if (ShowTrendStats && RecordsIndex == TCEventsIndex.SP500) hdrZone += " S&P";
-                    if (upcoming.Count > 0) DrawPinnedRow(upcoming, bottom - 20, "NEXT" + hdrZone, true, placed);
+                    if (upcoming.Count > 0) DrawPinnedRow(upcoming, pinY, "NEXT" + hdrZone, true, placed);
                     // Earnings sit one row (18 px) above the macro row when both exist. The zone
                     // suffix appears on only one header.
-                    if (upcomingE.Count > 0) DrawPinnedRow(upcomingE, upcoming.Count > 0 ? bottom - 38 : bottom - 20, "EARNINGS" + (upcoming.Count > 0 ? "" : hdrZone), false, placed);
+                    if (upcomingE.Count > 0) DrawPinnedRow(upcomingE, upcoming.Count > 0 ? bottom - 38 : pinY, "EARNINGS" + (upcoming.Count > 0 ? "" : hdrZone), false, placed);
 
                     foreach (Ev e in events)
                     {
